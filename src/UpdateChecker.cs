@@ -9,7 +9,11 @@ namespace VisualSlicer.Batch;
 /// <summary>Prüft das Release-Manifest und verifiziert den Installer vollständig.</summary>
 internal static class UpdateChecker
 {
-    private const string ReleaseRoot = "https://downloads.example/downloads/";
+    private const string DefaultReleaseRoot = "https://downloads.example/downloads/";
+    // VISP_RELEASE_ROOT, read on every request, points the release address elsewhere (such as a
+    // local release server); it must end with a slash.
+    private static string ReleaseRoot => Environment.GetEnvironmentVariable("VISP_RELEASE_ROOT") is { } root
+        && !string.IsNullOrWhiteSpace(root) ? root : DefaultReleaseRoot;
     private static readonly HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(20) };
 
     internal static Version InstalledVersion =>
@@ -69,9 +73,9 @@ internal static class UpdateChecker
                     throw new InvalidDataException("Release-Größe stimmt nicht mit version.json überein.");
                 }
                 response.EnsureSuccessStatusCode();
-                await using (Stream input = await response.Content.ReadAsStreamAsync(token))
+                using (Stream input = await response.Content.ReadAsStreamAsync(token))
                 {
-                    await using FileStream output = new(tempFile, FileMode.Create, FileAccess.Write, FileShare.None,
+                    using FileStream output = new(tempFile, FileMode.Create, FileAccess.Write, FileShare.None,
                         bufferSize: 1024 * 1024, useAsync: true);
                     await input.CopyToAsync(output, token);
                 }
@@ -96,7 +100,7 @@ internal static class UpdateChecker
         {
             // The cheap size check runs first, so a wrong file is never hashed.
             if (!File.Exists(file) || new FileInfo(file).Length != update.Bytes) return false;
-            await using FileStream stream = File.OpenRead(file);
+            using FileStream stream = File.OpenRead(file);
             // ToHexString returns uppercase, hence the case-insensitive comparison with the
             // manifest value.
             string hash = Convert.ToHexString(await SHA256.HashDataAsync(stream, token));
