@@ -242,8 +242,8 @@ public sealed class MainForm : Form
             WriteLog("ACHTUNG: Noch keine Art automatisch als freigegeben markiert.");
             // The next run gets a fresh, millisecond-stamped folder beside the previous output, so
             // a second click never writes into the export that was just produced. The parent is
-            // taken from the field's current text, which must still contain a directory part here.
-            destination.Text = Path.Combine(Path.GetDirectoryName(destination.Text)!, "VisualSlicerBatch_" + DateTime.Now.ToString("yyyyMMdd_HHmmssfff"));
+            // taken from the field's current text; a drive root has none and is used itself.
+            destination.Text = Path.Combine(Path.GetDirectoryName(destination.Text) ?? destination.Text, "VisualSlicerBatch_" + DateTime.Now.ToString("yyyyMMdd_HHmmssfff"));
         }
         catch (OperationCanceledException)
         { status.Text = "Vorgang abgebrochen. Teilresultate sind nicht freigegeben."; WriteLog("ABGEBROCHEN"); }

@@ -52,7 +52,7 @@ public static class SlicerBatchClient
         process.StartInfo = new ProcessStartInfo
         {
             FileName = useBundledEngine ? bundledEngine : request.Python,
-            WorkingDirectory = Path.GetDirectoryName(request.Script),
+            WorkingDirectory = Path.GetDirectoryName(useBundledEngine ? bundledEngine : request.Script),
             UseShellExecute = false,
             RedirectStandardOutput = true,
             RedirectStandardError = true,

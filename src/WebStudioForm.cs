@@ -185,10 +185,10 @@ public sealed class WebStudioForm : Form
                 // "/animator.html?desktopAsset=0313", while "/animator.html?x=1" becomes
                 // "/animator.html?x=1&desktopAsset=0313".
                 var separator = string.IsNullOrWhiteSpace(uri.Query) ? "?" : "&";
-                // Cancels the original navigation and re-issues it with desktopAsset appended; the
-                // Query check above stops the second navigation from being rewritten again, so the
-                // loop ends after one pass.
-                browser.CoreWebView2.Navigate(args.Uri + separator + "desktopAsset=0313");
+                // Cancels the original navigation and re-issues it with desktopAsset appended to the
+                // query, ahead of any fragment; the Query check above stops the second navigation
+                // from being rewritten again, so the loop ends after one pass.
+                browser.CoreWebView2.Navigate(uri.GetLeftPart(UriPartial.Query) + separator + "desktopAsset=0313" + uri.Fragment);
             };
             browser.CoreWebView2.NewWindowRequested += (_, args) =>
             {
@@ -225,8 +225,9 @@ public sealed class WebStudioForm : Form
                     return;
                 }
                 // The offline fallback runs at most once per window; a later failure, online or
-                // offline, does not navigate again or show the dialog a second time.
-                if (!args.IsSuccess && !offlineFallbackAttempted && currentHost?.Equals("editor.online-host.example", StringComparison.OrdinalIgnoreCase) == true)
+                // offline, does not navigate again or show the dialog a second time. A cancelled
+                // navigation, such as the animator rewrite above, is no failure of the online editor.
+                if (!args.IsSuccess && args.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled && !offlineFallbackAttempted && currentHost?.Equals("editor.online-host.example", StringComparison.OrdinalIgnoreCase) == true)
                 {
                     offlineFallbackAttempted = true;
                     if (bundled)

@@ -13,6 +13,8 @@ namespace Microsoft.Web.WebView2.Core
 {
     public enum CoreWebView2HostResourceAccessKind { Deny, Allow, DenyCors }
 
+    public enum CoreWebView2WebErrorStatus { Unknown, OperationCanceled }
+
     public class WebView2RuntimeNotFoundException : Exception { }
 
     public sealed class CoreWebView2Environment
@@ -40,8 +42,13 @@ namespace Microsoft.Web.WebView2.Core
 
     public sealed class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess) => IsSuccess = isSuccess;
+        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess, CoreWebView2WebErrorStatus webErrorStatus = CoreWebView2WebErrorStatus.Unknown)
+        {
+            IsSuccess = isSuccess;
+            WebErrorStatus = webErrorStatus;
+        }
         public bool IsSuccess { get; }
+        public CoreWebView2WebErrorStatus WebErrorStatus { get; }
     }
 
     public sealed class CoreWebView2NewWindowRequestedEventArgs : EventArgs
@@ -86,7 +93,12 @@ namespace Microsoft.Web.WebView2.Core
         {
             var starting = new CoreWebView2NavigationStartingEventArgs(uri);
             NavigationStarting?.Invoke(this, starting);
-            if (starting.Cancel) return;
+            if (starting.Cancel)
+            {
+                // A cancelled navigation still completes, unsuccessfully, as OperationCanceled.
+                host.BeginInvoke(() => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false, CoreWebView2WebErrorStatus.OperationCanceled)));
+                return;
+            }
             Source = uri;
             var current = ++navigation;
             // The document loads in the background; completion is raised on the UI thread after

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Drawing.Imaging;
 using System.Text.Json;
 using VisualSlicer.Batch;
@@ -75,6 +76,25 @@ public class BatchTests
         File.WriteAllText(Path.Combine(used, "old.txt"), "old");
         await Assert.ThrowsAsync<InvalidOperationException>(() => SlicerBatchClient.ExecuteAsync(new BatchRequest(Python, Slicer, sheets, used)));
         Assert.Equal(new[] { Path.Combine(used, "old.txt") }, Directory.GetFileSystemEntries(used));
+    }
+
+    [Fact]
+    public async Task BundledEngineRunsWithoutThePythonScript()
+    {
+        var engine = Path.Combine(AppContext.BaseDirectory, "SlicerEngine.exe");
+        File.WriteAllText(engine, $"#!/bin/sh\nexec {Python} '{Slicer}' \"$@\"\n");
+        Process.Start("chmod", "+x " + engine)!.WaitForExit();
+        try
+        {
+            var sheets = NewFolder();
+            using (var bitmap = new Bitmap(64, 64)) bitmap.Save(Path.Combine(sheets, "monster01.png"), ImageFormat.Png);
+            var request = new BatchRequest("python", Path.Combine(sheets, "missing", "batch_slicer.py"), sheets, Path.Combine(NewFolder(), "export"), null, 1, 1);
+            Assert.Equal(1, (await SlicerBatchClient.ExecuteAsync(request)).Frames);
+        }
+        finally
+        {
+            File.Delete(engine);
+        }
     }
 
     [Fact]

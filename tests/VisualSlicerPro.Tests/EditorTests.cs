@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using VisualSlicer.Batch;
 
@@ -9,42 +10,79 @@ public class EditorTests
     [Fact]
     public void EditorWindowFallsBackToOfflineCopyAndMarksTheAnimator()
     {
-        var profile = BatchTests.NewFolder();
-        Environment.SetEnvironmentVariable("VISP_TEST_PROFILE", profile);
+        WithEditor(_ => { }, (form, browser) =>
+        {
+            Assert.Equal("Visual Slicer Pro (Offline)", WaitFor(form, () => form.Text, text => text.EndsWith("(Offline)")));
+            Assert.Equal("https://visualslicer.test/app.html", Read(form, () => browser.CoreWebView2.Source));
+            var profile = Environment.GetEnvironmentVariable("VISP_TEST_PROFILE")!;
+            Assert.Equal(UpdateChecker.InstalledVersion.ToString(3), File.ReadAllText(Path.Combine(profile, "visp-last-cache-version.txt")));
+
+            form.Invoke(new Action(() => browser.CoreWebView2.Navigate("https://visualslicer.test/animator.html")));
+            Assert.Equal("https://visualslicer.test/animator.html?desktopAsset=0313", WaitFor(form, () => browser.CoreWebView2.Source, source => source.Contains("desktopAsset")));
+            // The marker goes into the query, ahead of the fragment.
+            Assert.Equal("https://visualslicer.test/animator.html?desktopAsset=0313#frames", Read(form, () =>
+            {
+                browser.CoreWebView2.Navigate("https://visualslicer.test/animator.html#frames");
+                return browser.CoreWebView2.Source;
+            }));
+        });
+    }
+
+    [Fact]
+    public void AnimatorOpenedInTheOnlineEditorStaysOnline()
+    {
+        const string online = "https://editor.online-host.example/";
+        // The bundled pages answer for the online editor here.
+        WithEditor(browser =>
+        {
+            browser.EnsureCoreWebView2Async().Wait();
+            browser.CoreWebView2.SetVirtualHostNameToFolderMapping("editor.online-host.example", Path.Combine(AppContext.BaseDirectory, "WebStudio"), CoreWebView2HostResourceAccessKind.Allow);
+        }, (form, browser) =>
+        {
+            var status = "Visual Slicer Pro " + UpdateChecker.InstalledVersion.ToString(3);
+            Assert.Equal(status, WaitFor(form, () => form.Text, text => text == status));
+
+            // The rewrite cancels the first navigation; that cancel is no failure of the online editor.
+            form.Invoke(new Action(() => browser.CoreWebView2.Navigate(online + "animator.html")));
+            Assert.Equal(online + "animator.html?desktopAsset=0313", Read(form, () => browser.CoreWebView2.Source));
+            Assert.Equal(status, Read(form, () => form.Text));
+        });
+    }
+
+    private static void WithEditor(Action<WebView2> prepare, Action<WebStudioForm, WebView2> use)
+    {
+        Environment.SetEnvironmentVariable("VISP_TEST_PROFILE", BatchTests.NewFolder());
         WebStudioForm? form = null;
         using var shown = new ManualResetEventSlim();
         var ui = new Thread(() =>
         {
             form = new WebStudioForm();
+            prepare(form.Controls.OfType<WebView2>().Single());
             form.Shown += (_, _) => shown.Set();
             Application.Run(form);
         });
         ui.SetApartmentState(ApartmentState.STA);
+        ui.IsBackground = true;
         ui.Start();
         try
         {
             Assert.True(shown.Wait(TimeSpan.FromSeconds(30)));
-            var browser = (WebView2)form!.Invoke(new Func<WebView2>(() => form.Controls.OfType<WebView2>().Single()));
-            string Read(Func<string?> value) => (string)form.Invoke(new Func<string?>(() => value() ?? ""));
-            string WaitFor(Func<string?> value, Func<string, bool> done)
-            {
-                for (var i = 0; i < 300 && !done(Read(value)); i++) Thread.Sleep(100);
-                return Read(value);
-            }
-
-            Assert.Equal("Visual Slicer Pro (Offline)", WaitFor(() => form.Text, text => text.EndsWith("(Offline)")));
-            Assert.Equal("https://visualslicer.test/app.html", Read(() => browser.CoreWebView2.Source));
-            Assert.Equal(UpdateChecker.InstalledVersion.ToString(3), File.ReadAllText(Path.Combine(profile, "visp-last-cache-version.txt")));
-
-            form.Invoke(new Action(() => browser.CoreWebView2.Navigate("https://visualslicer.test/animator.html")));
-            Assert.Equal("https://visualslicer.test/animator.html?desktopAsset=0313", WaitFor(() => browser.CoreWebView2.Source, source => source.Contains("desktopAsset")));
+            use(form!, (WebView2)form!.Invoke(new Func<WebView2>(() => form.Controls.OfType<WebView2>().Single())));
         }
         finally
         {
-            form?.Invoke(new Action(form.Close));
+            form?.BeginInvoke(new Action(form.Close));
             ui.Join(TimeSpan.FromSeconds(10));
             Environment.SetEnvironmentVariable("VISP_TEST_PROFILE", null);
         }
+    }
+
+    private static string Read(Control form, Func<string?> value) => (string)form.Invoke(new Func<string?>(() => value() ?? ""));
+
+    private static string WaitFor(Control form, Func<string?> value, Func<string, bool> done)
+    {
+        for (var i = 0; i < 300 && !done(Read(form, value)); i++) Thread.Sleep(100);
+        return Read(form, value);
     }
 
     [Fact]
