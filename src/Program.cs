@@ -20,12 +20,12 @@ internal static class Program
             try
             {
                 var web = Path.Combine(AppContext.BaseDirectory, "WebStudio");
-                foreach (var r in new[] { "app.html", "animator.html", "animator.js", "vendor/jszip.min.js", "auto-slice/index.html" })
+                foreach (var asset in new[] { "app.html", "animator.html", "animator.js", "vendor/jszip.min.js", "auto-slice/index.html" })
                 {
                     // Files shorter than 10 bytes count as missing, so an empty or truncated asset
                     // fails the test just like an absent one. The first failure stops the loop,
                     // and the report then lists only the assets checked before it.
-                    var path = Path.Combine(web, r.Replace('/', Path.DirectorySeparatorChar)); if (!File.Exists(path) || new FileInfo(path).Length < 10) throw new FileNotFoundException("Missing editor asset", path); lines.Add("OK " + r);
+                    var path = Path.Combine(web, asset.Replace('/', Path.DirectorySeparatorChar)); if (!File.Exists(path) || new FileInfo(path).Length < 10) throw new FileNotFoundException("Missing editor asset", path); lines.Add("OK " + asset);
                 }
                 // This throws when no WebView2 runtime is installed, which the catch turns into a
                 // FAIL line.
@@ -36,7 +36,7 @@ internal static class Program
             // line per check, ending in a RESULT line.
             File.WriteAllLines(Path.Combine(Path.GetTempPath(), "VisualSlicerPro-offline-selftest.txt"), lines); return;
         }
-        using var single = new Mutex(false, @"Local\LanleNia.VisualSlicerPro.UpgradeGuard");
+        using var upgradeGuard = new Mutex(false, @"Local\LanleNia.VisualSlicerPro.UpgradeGuard");
         ApplicationConfiguration.Initialize();
         // Without the exact, case-sensitive "--batch" argument, the WebView2 editor opens instead
         // of this batch form.

@@ -24,7 +24,7 @@ public static class SlicerBatchClient
     /// <summary>Erzeugt einen vollständigen Runtime-Export.</summary>
     public static async Task<BatchResult> ExecuteAsync(
         BatchRequest request,
-        IProgress<string>? output = null,
+        IProgress<string>? progress = null,
         CancellationToken cancel = default)
     {
         // The input may be either a folder of sheets or a single sheet file.
@@ -106,8 +106,8 @@ public static class SlicerBatchClient
         });
         // Both pipes are read at the same time. Reading one after the other can block if the child
         // fills the other pipe's buffer.
-        Task stdout = ConsumeAsync(process.StandardOutput, output);
-        Task stderr = ConsumeAsync(process.StandardError, output);
+        Task stdout = ConsumeAsync(process.StandardOutput, progress);
+        Task stderr = ConsumeAsync(process.StandardError, progress);
         // This wait ignores the token on purpose. A cancel kills the process, so the wait still
         // ends, and the log is drained before returning.
         await process.WaitForExitAsync(CancellationToken.None);
