@@ -214,14 +214,13 @@ public sealed class WebStudioForm : Form
             {
                 var currentHost = Uri.TryCreate(browser.CoreWebView2.Source, UriKind.Absolute, out var sourceUri)
                     ? sourceUri.Host : null;
-                var browserStatus = availableUpdate is null
-                    ? $"Visual Slicer Pro {UpdateChecker.InstalledVersion.ToString(3)}"
-                    : $"Visual Slicer Pro - Update {availableUpdate.Version} verfügbar";
                 // The title shows the update status only after a successful online load;
                 // availableUpdate may still be null if the update check has not finished yet.
                 if (currentHost?.Equals("editor.online-host.example", StringComparison.OrdinalIgnoreCase) == true && args.IsSuccess)
                 {
-                    Text = browserStatus;
+                    Text = availableUpdate is null
+                        ? $"Visual Slicer Pro {UpdateChecker.InstalledVersion.ToString(3)}"
+                        : $"Visual Slicer Pro - Update {availableUpdate.Version} verfügbar";
                     return;
                 }
                 // The offline fallback runs at most once per window; a later failure, online or
