@@ -53,11 +53,13 @@ public class EditorTests
     {
         Environment.SetEnvironmentVariable("VISP_TEST_PROFILE", BatchTests.NewFolder());
         WebStudioForm? form = null;
+        WebView2? browser = null;
         using var shown = new ManualResetEventSlim();
         var ui = new Thread(() =>
         {
             form = new WebStudioForm();
-            prepare(form.Controls.OfType<WebView2>().Single());
+            browser = form.Controls.OfType<WebView2>().Single();
+            prepare(browser);
             form.Shown += (_, _) => shown.Set();
             Application.Run(form);
         });
@@ -67,7 +69,7 @@ public class EditorTests
         try
         {
             Assert.True(shown.Wait(TimeSpan.FromSeconds(30)));
-            use(form!, (WebView2)form!.Invoke(new Func<WebView2>(() => form.Controls.OfType<WebView2>().Single())));
+            use(form!, browser!);
         }
         finally
         {
